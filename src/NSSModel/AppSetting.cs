@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using Microsoft.Win32;
 using System.Linq;
-using KWorld;
+using INIFile;
 using System.Net;
 
 namespace NSSModel

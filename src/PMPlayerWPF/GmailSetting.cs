@@ -3,8 +3,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 
-using IxroVo;
-using TalviVel;
+using PeerMedia;
+using INIFile;
 using Microsoft.Win32;
 
 using DirectShowLib;

@@ -9,13 +9,9 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Xml = System.Xml;
-using PlayManager;
 using DirectShowLib;
-using PMPlayerWPF.UserControls;
 using NSSModel;
 using System.Net.Sockets;
-using NSSModel.Model;
-using PMPlayerWPF.PMGlobalHotKey;
 
 
 namespace PMPlayerWPF

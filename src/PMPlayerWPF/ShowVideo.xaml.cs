@@ -1,5 +1,4 @@
 using PeerMedia;
-using PMPlayerWPF.Forms;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
