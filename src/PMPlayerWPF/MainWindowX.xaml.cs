@@ -820,6 +820,7 @@ namespace PMPlayerWPF
                 return PMPlayerError.PM_PLAYER_ERROR_PBC_WINDOW_INVALID;
             m_DisplayViewHandle = viewHandle;
             m_InformView = m_InformWallManager.GetInformViewInform(viewHandle);
+            App.GetDefaultApp().SetCurrentDisplayView(displaying_video.GetWindowHandle(), (int)m_InformView.ID);
             SetPreference();
             PMPBCManaged playback = null;
             var error = PMPlayerError.PM_PLAYER_ERROR_PBC_CONNECT;
