@@ -69,13 +69,12 @@ namespace PeerMedia
         {
             lock (views)
             {
-                NSInformViewInformManaged view = FindView((uint)viewId);
                 foreach (KeyValuePair<object, NSInformViewInformManaged> entry in views)
                 {
-                    if (entry.Value == view)
+                    if (entry.Value.ID == (uint)viewId)
                     {
                         views.Remove(entry.Key);
-                        break;
+                        return;
                     }
                 }
             }
