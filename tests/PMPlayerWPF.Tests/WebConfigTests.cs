@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
@@ -180,7 +181,7 @@ namespace PMPlayerWPF.Tests
         {
             public long Now = 10000;
             public readonly List<string> Opened = new List<string>();
-            public readonly Queue<TaskCompletionSource<WebConfigResult>> Replies = new Queue<TaskCompletionSource<WebConfigResult>>();
+            public readonly ConcurrentQueue<TaskCompletionSource<WebConfigResult>> Replies = new ConcurrentQueue<TaskCompletionSource<WebConfigResult>>();
             public int Queries;
             public Action<string> Open;
             public readonly WebConfigLink Link;
@@ -198,10 +199,23 @@ namespace PMPlayerWPF.Tests
                     }, () => Now, (ms, token) => Task.CompletedTask);
             }
 
+            /// <summary>
+            /// The next query's reply, once the link has issued that query.
+            /// </summary>
+            public async Task<TaskCompletionSource<WebConfigResult>> Next()
+            {
+                TaskCompletionSource<WebConfigResult> reply;
+                for (int i = 0; !Replies.TryDequeue(out reply); i++)
+                {
+                    Assert.True(i < 500, "The link issued no query.");
+                    await Task.Delay(10);
+                }
+                return reply;
+            }
+
             public async Task Answer(string outcome, string url = "")
             {
-                for (int i = 0; i < 100 && Replies.Count == 0; i++) await Task.Delay(10);
-                Replies.Dequeue().SetResult(new WebConfigResult { Outcome = outcome, Url = url });
+                (await Next()).SetResult(new WebConfigResult { Outcome = outcome, Url = url });
             }
         }
 
@@ -258,9 +272,10 @@ namespace PMPlayerWPF.Tests
         {
             var h = new Harness();
             Task request = h.Link.Request(true);
+            TaskCompletionSource<WebConfigResult> late = await h.Next();
             h.Link.Cancel();
             Assert.False(h.Link.Busy);
-            await h.Answer("ok", "http://192.0.2.10/");
+            late.SetResult(new WebConfigResult { Outcome = "ok", Url = "http://192.0.2.10/" });
             await request;
             Assert.Equal("cancelled", h.Link.Status);
             Assert.Equal("", h.Link.Url);
