@@ -25,7 +25,7 @@ namespace PMPlayerWPF
             this.connect = connect;
             this.cancel = cancel;
             if (invalidCode)
-                ShowMessage("The remembered login code was refused. Please enter the login code again.");
+                ShowMessage("The login code was refused. Please enter the login code again.");
             Loaded += delegate { CodeBox.Focus(); };
             Closing += delegate { if (!connected) this.cancel(); };
             Closed += delegate { closed = true; };
