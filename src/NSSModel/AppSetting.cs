@@ -165,7 +165,7 @@ namespace NSSModel
         public bool     m_bDisableOverlayBlending;
         /// <summary>
         /// LoadSetting overwrites the defaults of these fields from the registry when AutoSave is
-        /// on, even if the stored value is missing.
+        /// on and the value is stored.
         /// </summary>
         public int      m_iFPSConstraint = 35;
         public int      m_iEO_BitRate = -1;
@@ -446,9 +446,8 @@ namespace NSSModel
             int wMajorVersion = Environment.OSVersion.Version.Major;
             int wMinorVersion = Environment.OSVersion.Version.Minor;
 
-            // Both the major and the minor number must pass. For example, 6.2 gives D3D11 and 6.1
-            // gives D3D9.
-            if ((wMajorVersion >= 6) && (wMinorVersion >= 2) )
+            // Version 6.2 or later gives D3D11: 6.2 and 10.0 give D3D11, 6.1 gives D3D9.
+            if ((wMajorVersion > 6) || ((wMajorVersion == 6) && (wMinorVersion >= 2)) )
             {
                 Setting.m_InformWallVideoRender = "D3D11";
             }
@@ -508,17 +507,17 @@ namespace NSSModel
                 // it off, the file defaults stand.
                 if (Setting.AutoSave == true)
                 {
-                    // Reads in this group have no null check. Convert turns a missing value into
-                    // false, 0 or an empty string. So an absent FPSConstraint loads as 0 rather
-                    // than 35, and an absent EO_BitRate as 0 rather than -1.
+                    // Most reads in this group have no null check. Convert turns a missing value
+                    // into false, 0 or an empty string. AutoRatio, FPSConstraint and EO_BitRate,
+                    // whose defaults are not that, keep their current value when it is missing.
                     Setting.AspectRatio = System.Convert.ToInt32( nKey.GetValue("AspectRatio" ) );
-                    Setting.AutoRatio = System.Convert.ToBoolean(nKey.GetValue("AutoRatio"));
+                    Setting.AutoRatio = System.Convert.ToBoolean(nKey.GetValue("AutoRatio", Setting.AutoRatio));
                     Setting.AutoAdj = System.Convert.ToBoolean(nKey.GetValue("AutoAdj"));
                     Setting.m_bDisableAero = System.Convert.ToBoolean( nKey.GetValue("DisableAero") );
                     Setting.m_bEnableHWEncoder = System.Convert.ToBoolean( nKey.GetValue("EnableHWEncoder") );
                     Setting.m_iHWEncIdx = System.Convert.ToInt32( nKey.GetValue("HWEncIdx") );
-                    Setting.m_iFPSConstraint = System.Convert.ToInt32(nKey.GetValue("FPSConstraint"));
-                    Setting.m_iEO_BitRate = System.Convert.ToInt32(nKey.GetValue("EO_BitRate"));
+                    Setting.m_iFPSConstraint = System.Convert.ToInt32(nKey.GetValue("FPSConstraint", Setting.m_iFPSConstraint));
+                    Setting.m_iEO_BitRate = System.Convert.ToInt32(nKey.GetValue("EO_BitRate", Setting.m_iEO_BitRate));
                     Setting.m_iEO_ProfileIdx = System.Convert.ToInt32( nKey.GetValue("EO_Profile") );
                     Setting.m_bDisableOverlayBlending = System.Convert.ToBoolean( nKey.GetValue("DisableOverlayBlending") );
                     
@@ -642,6 +641,7 @@ namespace NSSModel
             }
             
 
+            nKey.Close();
             return true;
         }
 
@@ -840,6 +840,7 @@ namespace NSSModel
             // written or cleared. SetValue stores a bool as text such as "True", which
             // Convert.ToBoolean reads back.
             nKey.SetValue( "AutoSave" , Setting.m_bAutoSave ); 
+            nKey.Close();
             return true;
         }
         /// <summary>

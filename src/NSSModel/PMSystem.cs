@@ -402,8 +402,8 @@ namespace NSSModel
                 FunctionName = ClassName;
 
             // Output looks like "[NSS] [<date> 01:05:09] PMSystem:OnBelongingsScanReport, Domain
-            // Scan Start"; hh is a 12-hour clock with no AM/PM, so 13:05 also prints as 01:05.
-            message = "[NSS] [" + System.DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss") +"] " + ClassName + ":" + FunctionName + ", " + message;
+            // Scan Start"; HH is a 24-hour clock, so 13:05 prints as 13:05.
+            message = "[NSS] [" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") +"] " + ClassName + ":" + FunctionName + ", " + message;
 
             WrapperUtil.OutputLog(Logger.LS_INFO, message);
         }
