@@ -1,4 +1,6 @@
 using System;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -32,6 +34,7 @@ namespace PMPlayerWPF
                 // A missing value reads as false. If the key itself is missing, the checkbox keeps
                 // its XAML state.
                 cbSaveLoginData.IsChecked = Convert.ToBoolean(key.GetValue("SaveGmailAccount", false));
+                key.Close();
             }
             // Handlers are attached only after the saved state is applied, so loading a checked
             // box does not rewrite the file.
@@ -40,7 +43,16 @@ namespace PMPlayerWPF
 
             GetIniFile ini = new GetIniFile(InitWindow.SettingFolder + "setting.ini");
             txGmailUseName.Text = ini.GetStrValue("Gmail", "Account", string.Empty);
-            txGmailPasswd.Password = ini.GetStrValue("Gmail", "Password", string.Empty);
+            // The password is stored encrypted for the current Windows user. A value that does not
+            // decrypt, such as an empty one, leaves the box empty.
+            try
+            {
+                txGmailPasswd.Password = Encoding.UTF8.GetString(ProtectedData.Unprotect(
+                    Convert.FromBase64String(ini.GetStrValue("Gmail", "Password", string.Empty)), null, DataProtectionScope.CurrentUser));
+            }
+            catch (Exception)
+            {
+            }
 
             // The timer is not started here. Each tick acts only once isLogined is true and then
             // stops the timer, so a later disconnect is not shown.
@@ -89,6 +101,7 @@ namespace PMPlayerWPF
             if (key != null)
             {
                 key.SetValue("SaveGmailAccount", cbSaveLoginData.IsChecked);
+                key.Close();
             }
         }
 
@@ -98,9 +111,10 @@ namespace PMPlayerWPF
             {
                 SetInifile ini = new SetInifile(InitWindow.SettingFolder + "setting.ini");
                 // This saves the fields as they are at the moment of checking. Later edits are not
-                // written by this handler.
+                // written by this handler. The password is encrypted for the current Windows user.
                 ini.SetStrValue("Gmail", "Account", txGmailUseName.Text);
-                ini.SetStrValue("Gmail", "Password", txGmailPasswd.Password);
+                ini.SetStrValue("Gmail", "Password", Convert.ToBase64String(ProtectedData.Protect(
+                    Encoding.UTF8.GetBytes(txGmailPasswd.Password), null, DataProtectionScope.CurrentUser)));
                 ini.UpdateFile();
             }
             catch
@@ -111,6 +125,7 @@ namespace PMPlayerWPF
             if (key != null)
             {
                 key.SetValue("SaveGmailAccount", cbSaveLoginData.IsChecked);
+                key.Close();
             }
         }
         

@@ -297,6 +297,8 @@ namespace PMPlayerWPF
         {
             try
             {
+                this.WindowState = this.WindowState != System.Windows.WindowState.Maximized ?
+                    System.Windows.WindowState.Maximized : System.Windows.WindowState.Normal;
                 if (this.WindowState != System.Windows.WindowState.Maximized)
                 {
                     ImageSource action = new BitmapImage(new Uri(System.Windows.Forms.Application.StartupPath + @"\img\Max_O.png"));
@@ -333,6 +335,7 @@ namespace PMPlayerWPF
         }
         private void imClose_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
+            this.Close();
         }
     }
 }

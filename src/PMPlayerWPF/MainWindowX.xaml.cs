@@ -844,7 +844,7 @@ namespace PMPlayerWPF
                 m_PBC = playback;
                 Touchback.BeginSession();
                 m_hPBC = m_PBC.GetHandle();
-                m_PBC.SetGUIDelegate(new PlaybackDelegate(this, connectionEpoch));
+                m_PBC.SetGUIDelegate(new PlaybackDelegate(this, epoch));
 
                 // Yield once more so the video window receives its first usable
                 // layout before the receiver completes PBC and session setup.
@@ -926,6 +926,8 @@ namespace PMPlayerWPF
             m_StopMediaFinishEvent.Reset();
             this.m_System.m_PMPlayer.Disconnect(m_PBC);
             NSSModelUtils.Wait(m_StopMediaFinishEvent, NSSModelUtils.InfiniteTimeout);
+            if (m_InformView != null)
+                execReleaseDisplayView((int)m_InformView.ID);
             m_StopMediaRequested = false;
         }
         public int GetCurrentDisplayID()

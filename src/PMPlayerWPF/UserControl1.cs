@@ -212,7 +212,7 @@ namespace PMPlayerWPF
                 catch (Exception)
                 {
                     if (!mainWindow.IsClosing)
-                        ConnectionErrorText.Show(mainWindow, PMPlayerError.Cancelled);
+                        ConnectionErrorText.Show(mainWindow, PMPlayerError.PM_PLAYER_ERROR_PBC_CONNECT);
                 }
             }
             finally
