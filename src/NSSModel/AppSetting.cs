@@ -87,19 +87,19 @@ namespace NSSModel
 
 
 
-        private int m_AspectRation = 0;
+        private int m_AspectRatio = 0;
         public  int AspectRatio
         {
             set { 
                 
-                if ( this.m_AspectRation == value )
+                if ( this.m_AspectRatio == value )
                 { return; }
-                int oldValue = this.m_AspectRation ;
-                this.m_AspectRation = value ; 
+                int oldValue = this.m_AspectRatio ;
+                this.m_AspectRatio = value ; 
                 if (this.AspectRatioChanged != null)
                 { this.AspectRatioChanged(this, oldValue, value); }                
             }
-            get { return this.m_AspectRation ; }
+            get { return this.m_AspectRatio ; }
         }
         public delegate void AspectRatioChangedEventHandler ( Object Sender , int oldValue , int newValue );
         public  event AspectRatioChangedEventHandler AspectRatioChanged; 
@@ -181,19 +181,19 @@ namespace NSSModel
 
 
 
-        private int     m_bNetworkPairingMode;
+        private int     m_NetworkPairingMode;
         public  int     NetworkPairingMode
         {
             set
             {
-                if (this.m_bNetworkPairingMode == value)
+                if (this.m_NetworkPairingMode == value)
                 { return; }
-                int oldValue = this.m_bNetworkPairingMode;
-                this.m_bNetworkPairingMode = value;
+                int oldValue = this.m_NetworkPairingMode;
+                this.m_NetworkPairingMode = value;
                 if (this.NetworkPairingModeChanged != null)
                 { this.NetworkPairingModeChanged(this, oldValue, value); }
             }
-            get { return this.m_bNetworkPairingMode; }
+            get { return this.m_NetworkPairingMode; }
         }
         public delegate void NetworkPairingModeChangedEventHandler(Object Sender, int oldValue, int newValue);
         public event NetworkPairingModeChangedEventHandler NetworkPairingModeChanged;
@@ -441,7 +441,7 @@ namespace NSSModel
             //--------------------------------------------------------------------------
             //  NetworkPairing
             //--------------------------------------------------------------------------
-            Setting.m_bNetworkPairingMode = System.Convert.ToInt32(fileFunction.GetIntValue("NetworkPairing", "PairingMode", 0));
+            Setting.m_NetworkPairingMode = System.Convert.ToInt32(fileFunction.GetIntValue("NetworkPairing", "PairingMode", 0));
 
             int wMajorVersion = Environment.OSVersion.Version.Major;
             int wMinorVersion = Environment.OSVersion.Version.Minor;

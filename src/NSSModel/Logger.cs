@@ -12,12 +12,12 @@ namespace NSSModel
         public const int LS_ERROR = (4);
 
         /// <summary>
-        /// sFotmat placeholders must match objects, or string.Format throws FormatException before
+        /// sFormat placeholders must match objects, or string.Format throws FormatException before
         /// anything is logged.
         /// </summary>
-        static public void OutputLog(int level, string sFotmat, params object[] objects)
+        static public void OutputLog(int level, string sFormat, params object[] objects)
         {
-            string message = string.Format(sFotmat, objects);
+            string message = string.Format(sFormat, objects);
             PeerMedia.WrapperUtil.OutputLog(level, message);
         }
     }

@@ -377,16 +377,16 @@ namespace NSSModel
         // So we will need to use these operation here. 
 
         // Normal Debug Message out 
-        public static void OutputDebugMessage(String sFotmat, params object[] objects)
+        public static void OutputDebugMessage(String sFormat, params object[] objects)
         {
             // Logs the message unchanged at LS_INFO, without the [NSS] prefix, time or caller.
-            String message = String.Format(sFotmat, objects);
+            String message = String.Format(sFormat, objects);
 
             WrapperUtil.OutputLog(Logger.LS_INFO, message);
         }
 
         // Out put debug message with function name. 
-        public static void OutputDebugMessage_F(String sFotmat, params object[] objects)
+        public static void OutputDebugMessage_F(String sFormat, params object[] objects)
         {
             // Frame 1 is the direct caller, so calling this through another helper would log the
             // helper's name instead.
@@ -394,7 +394,7 @@ namespace NSSModel
             String FunctionName = CallStack.GetMethod().Name;
             String ClassName = CallStack.GetMethod().DeclaringType.Name;
 
-            String message = String.Format(sFotmat, objects);
+            String message = String.Format(sFormat, objects);
 
             // Constructors are named .ctor or .cctor, so the class name is logged in their place,
             // giving PMSystem:PMSystem.

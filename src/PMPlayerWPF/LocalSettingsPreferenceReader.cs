@@ -63,10 +63,10 @@ namespace PMPlayerWPF
             XElement[] groups = document.Root.Elements("userSettings").ToArray();
             if (groups.Length > 1) { throw new ConfigurationErrorsException("Ambiguous settings document; original preserved."); }
             if (groups.Length == 0) { return; }
-            string key2 = Convert.ToString(settings.Context["SettingsKey"]);
+            string settingsKey = Convert.ToString(settings.Context["SettingsKey"]);
             // GroupName "Grp" with SettingsKey "K" gives "Grp.K", or just "Grp" when the key is
             // empty. Characters not allowed in XML names are escaped.
-            string sectionName = XmlConvert.EncodeLocalName(Convert.ToString(settings.Context["GroupName"]) + (String.IsNullOrEmpty(key2) ? "" : "." + key2));
+            string sectionName = XmlConvert.EncodeLocalName(Convert.ToString(settings.Context["GroupName"]) + (String.IsNullOrEmpty(settingsKey) ? "" : "." + settingsKey));
             XElement[] sections = groups[0].Elements(sectionName).ToArray();
             if (sections.Length > 1) { throw new ConfigurationErrorsException("Ambiguous settings section; original preserved."); }
             if (sections.Length == 0) { return; }

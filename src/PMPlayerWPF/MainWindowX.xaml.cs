@@ -276,11 +276,11 @@ namespace PMPlayerWPF
             info["VALUE"] = true;
             notificationManager.PostNotification("PM_VS_EnableVideoStreamResize", info);
 
-            Version win7 = new Version(6, 2);
+            Version win8 = new Version(6, 2);
             string informWallRenderName;
             
             // OS version 6.2 or later selects the D3D11 renderer; older versions select D3D9.
-            if(Environment.OSVersion.Version.CompareTo(win7) >= 0)
+            if(Environment.OSVersion.Version.CompareTo(win8) >= 0)
             {
                 informWallRenderName = "D3D11";
             }
@@ -1014,11 +1014,11 @@ namespace PMPlayerWPF
         {
             if (m_WallCall == null) return;
 
-            Size darwingSize = GetElementPixelSize(displaying_video.imClientArea);
+            Size drawingSize = GetElementPixelSize(displaying_video.imClientArea);
             
 
-            NSRectManaged rect = new NSRectManaged(0, 0, (int)darwingSize.Width, (int)darwingSize.Height);
-            Console.WriteLine("ShareWindow_SizeChanged W = {0} H = {1} !!!", darwingSize.Width, darwingSize.Height);
+            NSRectManaged rect = new NSRectManaged(0, 0, (int)drawingSize.Width, (int)drawingSize.Height);
+            Console.WriteLine("ShareWindow_SizeChanged W = {0} H = {1} !!!", drawingSize.Width, drawingSize.Height);
             m_WallCall.WallSizeChanged(rect);
            
         }
@@ -1441,11 +1441,11 @@ namespace PMPlayerWPF
             var displayBounds = System.Windows.Forms.Screen.FromHandle(
                 new System.Windows.Interop.WindowInteropHelper(this).Handle).Bounds;
             var source = PresentationSource.FromVisual(this);
-            var deviceToDevice = source == null ?
+            var fromDevice = source == null ?
                 Matrix.Identity : source.CompositionTarget.TransformFromDevice;
-            Point newLocation = deviceToDevice.Transform(new Point(
+            Point newLocation = fromDevice.Transform(new Point(
                 displayBounds.Left, displayBounds.Top));
-            Vector newSize = deviceToDevice.Transform(new Vector(
+            Vector newSize = fromDevice.Transform(new Vector(
                 displayBounds.Width, displayBounds.Height));
 
             WindowState = System.Windows.WindowState.Normal;

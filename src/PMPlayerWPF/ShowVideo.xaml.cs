@@ -76,13 +76,13 @@ namespace PMPlayerWPF
             this.Loaded += OnLoaded;
 
             //获取全局通知管理类
-            NotificationManagerManaged pNotifationManger = NotificationManagerManaged.defaultNotificationManager();
+            NotificationManagerManaged pNotificationManager = NotificationManagerManaged.defaultNotificationManager();
 
             // Only one checkpoint subscription exists process-wide. The previous instance's
             // registration is removed first so two windows never both react to checkpoint 5.
             if (ShowVideo.m_pCheckPointsNotificationHandler != null)
             {
-                pNotifationManger.RemoveNotification("Notification_CheckPoints",
+                pNotificationManager.RemoveNotification("Notification_CheckPoints",
                     ShowVideo.m_pCheckPointsNotificationHandler);
                 // The older window's own reference is also cleared, so its Closed handler does not
                 // try to remove the same registration a second time.
@@ -94,7 +94,7 @@ namespace PMPlayerWPF
             }
 
             this.checkpointHandler =
-                pNotifationManger.AddNotification("Notification_CheckPoints", new NotificationHandler(this.ConnectShowVideo));
+                pNotificationManager.AddNotification("Notification_CheckPoints", new NotificationHandler(this.ConnectShowVideo));
             ShowVideo.m_pCheckPointsNotificationHandler = this.checkpointHandler;
             ShowVideo.m_pThis = this;
             this.Title = string.Empty;
@@ -499,22 +499,22 @@ namespace PMPlayerWPF
             string releaseId = UpInputId(args, type);
             if (releaseId != null) { heldInputs.Up(releaseId); return; }
             int action = (int)args["HIDAction"], upAction;
-            string id2;
+            string pressedId;
             if (type == PMHIDType.HID_KEYBOARD)
             {
-                id2 = "key:" + args["Symbol"]?.ToString();
+                pressedId = "key:" + args["Symbol"]?.ToString();
                 upAction = (int)HIDKeyboardAction.HID_KEYBOARD_KEYUP;
             }
             else if (action == (int)HIDMouseAction.HID_MOUSE_LDOWN || action == (int)HIDMouseAction.HID_MOUSE_LDBLCLK)
-            { id2 = "mouse:left"; upAction = (int)HIDMouseAction.HID_MOUSE_LUP; }
+            { pressedId = "mouse:left"; upAction = (int)HIDMouseAction.HID_MOUSE_LUP; }
             else if (action == (int)HIDMouseAction.HID_MOUSE_RDOWN)
-            { id2 = "mouse:right"; upAction = (int)HIDMouseAction.HID_MOUSE_RUP; }
+            { pressedId = "mouse:right"; upAction = (int)HIDMouseAction.HID_MOUSE_RUP; }
             else if (action == (int)HIDMouseAction.HID_MOUSE_MDOWN)
-            { id2 = "mouse:middle"; upAction = (int)HIDMouseAction.HID_MOUSE_MUP; }
+            { pressedId = "mouse:middle"; upAction = (int)HIDMouseAction.HID_MOUSE_MUP; }
             else return;
             var payload = new Dictionary<string, object>(args);
             payload["HIDAction"] = upAction;
-            RememberRelease(id2, payload, operation, epoch);
+            RememberRelease(pressedId, payload, operation, epoch);
         }
         private bool SendTouchPadEvent(int action, int param1, int param2)
         {
@@ -910,19 +910,19 @@ namespace PMPlayerWPF
 
             theShowVideoSendData["HIDType"] = (int)PMHIDType.HID_TOUCH;
             theShowVideoSendData["Count"] = tpc.Count;
-            double touch_times_curr_x = 0;
-            double touch_times_curr_y = 0;
+            double touchX = 0;
+            double touchY = 0;
 
-            double xxx = this.Margin.Top;
-            double yyy = this.Margin.Left;
-            double yu = this.Height;
-            double zhi = this.Width;
+            double marginTop = this.Margin.Top;
+            double marginLeft = this.Margin.Left;
+            double windowHeight = this.Height;
+            double windowWidth = this.Width;
 
-            int jishu = 0;
+            int packetCount = 0;
             for (int i = 0; i < tpc.Count; i++)
             {
-                touch_times_curr_x = tpc[i].Position.X - yyy;
-                touch_times_curr_y = tpc[i].Position.Y - xxx;
+                touchX = tpc[i].Position.X - marginLeft;
+                touchY = tpc[i].Position.Y - marginTop;
 
                 string touchId = "touch:" + tpc[i].TouchDevice.Id.ToString();
                 // Only new contacts and contacts already tracked as held are forwarded. Moves and
@@ -932,8 +932,8 @@ namespace PMPlayerWPF
                     // Contacts outside the window bounds are not sent. If such a contact lifts
                     // while held, its remembered release is sent so the remote does not keep it
                     // pressed.
-                    if (touch_times_curr_x < 0 || touch_times_curr_x > zhi
-                    || touch_times_curr_y < 0 || touch_times_curr_y > yu)
+                    if (touchX < 0 || touchX > windowWidth
+                    || touchY < 0 || touchY > windowHeight)
                     {
                         if (tpc[i].Action == TouchAction.Up)
                         {
@@ -967,18 +967,18 @@ namespace PMPlayerWPF
 
                     //将坐标系转换成同接收端一致
 
-                    subBody["TouchParam1"] = (int)((tpc[i].Position.X - yyy) * m_BackChannelTouchXConstant * dpiWidthFactor);
-                    subBody["TouchParam2"] = (int)((tpc[i].Position.Y - xxx) * m_BackChannelTouchYConstant * dpiHeightFactor);
+                    subBody["TouchParam1"] = (int)((tpc[i].Position.X - marginLeft) * m_BackChannelTouchXConstant * dpiWidthFactor);
+                    subBody["TouchParam2"] = (int)((tpc[i].Position.Y - marginTop) * m_BackChannelTouchYConstant * dpiHeightFactor);
 
-                    theShowVideoSendData[jishu.ToString()] = subBody;
-                    jishu += 1;
+                    theShowVideoSendData[packetCount.ToString()] = subBody;
+                    packetCount += 1;
                 }
 
             }
             // Count is reset to the number of packets actually added, so the keys run 0 … Count-1
             // with no gaps. An empty frame is not sent.
-            theShowVideoSendData["Count"] = jishu;
-            if (jishu != 0)
+            theShowVideoSendData["Count"] = packetCount;
+            if (packetCount != 0)
                 TrySendHid(theShowVideoSendData);
 
         }

@@ -573,7 +573,7 @@ namespace PMPlayerWPF
                 return false;
             return true;
         }
-        bool IPMOperationExecutor.RemoveOperation(uint BindindID)
+        bool IPMOperationExecutor.RemoveOperation(uint BindingID)
         {
             if (Dispatcher.HasShutdownStarted || Dispatcher.HasShutdownFinished)
                 return false;
@@ -581,14 +581,14 @@ namespace PMPlayerWPF
             // refused and nothing is removed.
             long epoch = touchbackBindings.Epoch;
             if (!Dispatcher.CheckAccess())
-                return Dispatcher.Invoke(new Func<bool>(() => RemoveTouchbackOperation(BindindID, epoch)));
-            return RemoveTouchbackOperation(BindindID, epoch);
+                return Dispatcher.Invoke(new Func<bool>(() => RemoveTouchbackOperation(BindingID, epoch)));
+            return RemoveTouchbackOperation(BindingID, epoch);
         }
         internal void BeginTouchbackEpoch(long epoch)
         {
             touchbackBindings.Begin(epoch);
         }
-        private bool RemoveTouchbackOperation(uint BindindID, long epoch)
+        private bool RemoveTouchbackOperation(uint BindingID, long epoch)
         {
             if (epoch != touchbackBindings.Epoch)
                 return false;
@@ -596,23 +596,23 @@ namespace PMPlayerWPF
             // The stored operations are removed either way.
             var window = Window.GetWindow(this) as MainWindowX;
             if (window != null && window.displaying_video != null &&
-                touchbackBindings.IsCurrent(epoch, BindindID, App.GetDefaultApp().GetCurrentDisplayID()))
+                touchbackBindings.IsCurrent(epoch, BindingID, App.GetDefaultApp().GetCurrentDisplayID()))
                 window.displaying_video.InvalidateTouchbackSession();
-            m_HIDOperations.Remove(BindindID);
-            m_HIDAttributes.Remove(BindindID);
+            m_HIDOperations.Remove(BindingID);
+            m_HIDAttributes.Remove(BindingID);
             return true;
         }
-        bool IPMOperationExecutor.SetOperation(OperationManaged Operation, uint BindindID)
+        bool IPMOperationExecutor.SetOperation(OperationManaged Operation, uint BindingID)
         {
             if (Dispatcher.HasShutdownStarted || Dispatcher.HasShutdownFinished)
                 return false;
             // Same epoch capture as in RemoveOperation.
             long epoch = touchbackBindings.Epoch;
             if (!Dispatcher.CheckAccess())
-                return Dispatcher.Invoke(new Func<bool>(() => SetTouchbackOperation(Operation, BindindID, epoch)));
-            return SetTouchbackOperation(Operation, BindindID, epoch);
+                return Dispatcher.Invoke(new Func<bool>(() => SetTouchbackOperation(Operation, BindingID, epoch)));
+            return SetTouchbackOperation(Operation, BindingID, epoch);
         }
-        private bool SetTouchbackOperation(OperationManaged Operation, uint BindindID, long epoch)
+        private bool SetTouchbackOperation(OperationManaged Operation, uint BindingID, long epoch)
         {
             if (epoch != touchbackBindings.Epoch)
                 return false;
@@ -623,14 +623,14 @@ namespace PMPlayerWPF
             // only when the binding is current for the active display.
             if (Operation.GetOperationName() == "PMDT_OP_SendHIDEvent")
             {
-                m_HIDOperations[BindindID] = Operation;
-                if (window.displaying_video != null && touchbackBindings.IsCurrent(epoch, BindindID, App.GetDefaultApp().GetCurrentDisplayID()))
+                m_HIDOperations[BindingID] = Operation;
+                if (window.displaying_video != null && touchbackBindings.IsCurrent(epoch, BindingID, App.GetDefaultApp().GetCurrentDisplayID()))
                     window.displaying_video.SetHIDOperation(Operation, epoch);
             }
             if (Operation.GetOperationName() == "PMDT_OP_SendHIDEvent_Attribute")
             {
-                m_HIDAttributes[BindindID] = Operation;
-                if (window.displaying_video != null && touchbackBindings.IsCurrent(epoch, BindindID, App.GetDefaultApp().GetCurrentDisplayID()))
+                m_HIDAttributes[BindingID] = Operation;
+                if (window.displaying_video != null && touchbackBindings.IsCurrent(epoch, BindingID, App.GetDefaultApp().GetCurrentDisplayID()))
                     window.displaying_video.SetHIDAttribute(Operation);
             }
             return true;

@@ -94,8 +94,8 @@ namespace PeerMedia
     {
         bool ExecOperation(OperationManaged Operation, bool bWait);
         bool ExecSelfOperation(string OperationName, Dictionary<string, object> InData, Dictionary<string, object> OutData);
-        bool RemoveOperation(uint BindindID);
-        bool SetOperation(OperationManaged Operation, uint BindindID);
+        bool RemoveOperation(uint BindingID);
+        bool SetOperation(OperationManaged Operation, uint BindingID);
     }
 
     public interface IPMGUIDisplayViewController
