@@ -123,17 +123,17 @@ namespace PMPlayerWPF
             this.m_InformWallManager = NSInformWallManagerManaged.GetDefaultInformWallManager();
             if (m_InformWallManager == null)
             {
-                Logger.OutputLog(4, "Create default informwall manager failed!!!");
+                Logger.OutputLog(Logger.LS_ERROR, "Create default informwall manager failed!!!");
             }
             bool bSuc = this.m_InformWallManager.EnableAutoChangeLayout(true);
             if (!bSuc)
             {
-                Logger.OutputLog(4, "Enable auto change layout failed!!!");
+                Logger.OutputLog(Logger.LS_ERROR, "Enable auto change layout failed!!!");
             }
             bSuc = this.m_InformWallManager.Start();
             if (!bSuc)
             {
-                Logger.OutputLog(4, "Start informwall manager failed!!!");
+                Logger.OutputLog(Logger.LS_ERROR, "Start informwall manager failed!!!");
             }
             var displayViewManager = PMDisplayViewManagerManaged.defaultDisplayViewManager();
             displayViewManager.SetDisplayMode(-1);
@@ -593,7 +593,7 @@ namespace PMPlayerWPF
             }
             catch (Exception exception)
             {
-                Logger.OutputLog(4,
+                Logger.OutputLog(Logger.LS_ERROR,
                     "Capture snapshot failed: " + exception.Message);
                 MessageBox.Show("Unable to save snapshot.", "SynCast Remote - View & Control",
                     MessageBoxButton.OK, MessageBoxImage.Warning);

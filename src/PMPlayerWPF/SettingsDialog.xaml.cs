@@ -172,9 +172,8 @@ namespace PMPlayerWPF
             try
             {
                 int pid = Process.GetCurrentProcess().Id;
-                // 621355968000000000 is the tick count at 1970-01-01 UTC. Dividing the 100 ns
-                // ticks by 10000 gives Unix milliseconds.
-                long wall = (DateTime.UtcNow.Ticks - 621355968000000000L) / 10000L;
+                // Ticks since 1970-01-01 UTC, divided into milliseconds, give Unix milliseconds.
+                long wall = (DateTime.UtcNow.Ticks - DateTime.UnixEpoch.Ticks) / TimeSpan.TicksPerMillisecond;
                 string line = "{\"phase\":\"effective\",\"pid\":" + pid +
                     ",\"wall_ms\":" + wall + ",\"epoch\":" + epoch +
                     ",\"enabled\":" + (enabled ? "true" : "false") +
