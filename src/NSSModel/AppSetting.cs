@@ -403,7 +403,7 @@ namespace NSSModel
             //  CustomerPreSet
             //--------------------------------------------------------------------------
             GetIniFile fileFunction = new GetIniFile(configFolder + "\\Functions.ini");
-            Setting.MaxConcurrentPresenter = System.Convert.ToInt32(fileFunction.GetIntValue("CustomerPreSet", "MaxConcurrentPresenter", 1 ) );
+            Setting.MaxConcurrentPresenter = fileFunction.GetIntValue("CustomerPreSet", "MaxConcurrentPresenter", 1 );
             // This is a static field, so the value is shared by every AppSetting instance and the
             // last load wins.
             m_RemoteCursorMode = fileFunction.GetIntValue("CustomerPreSet", "RemoteCursorMode", 1);
@@ -419,18 +419,18 @@ namespace NSSModel
             Setting.AllowAirplayYoutube = System.Convert.ToBoolean(fileFunction.GetIntValue("CustomerPreSet", "AllowAirplayYoutube", 0));
             Setting.AllowRTSP = System.Convert.ToBoolean(fileFunction.GetIntValue("CustomerPreSet", "AllowRTSP", 0));
             Setting.AllowTxPairing = System.Convert.ToBoolean(fileFunction.GetIntValue("CustomerPreSet", "AllowTxPairing", 0));
-            Setting.m_codeSwitch = System.Convert.ToInt32(fileFunction.GetIntValue("CustomerPreSet", "LoginSwitch", 2));
+            Setting.m_codeSwitch = fileFunction.GetIntValue("CustomerPreSet", "LoginSwitch", 2);
             // This key is read from the Functions section, not CustomerPreSet like the keys around
             // it.
             Setting.m_Isi3V4Software = System.Convert.ToBoolean(fileFunction.GetIntValue("Functions", "I3V4Software", 0));
             // The file default here is 2, while the field starts at 1 and Reset2Default does not
             // touch it.
-            Setting.m_StandbyMode = System.Convert.ToInt32(fileFunction.GetIntValue("CustomerPreSet", "StandbyMode", 2 ) );
-            Setting.m_HowToConnectHdmi = System.Convert.ToInt32(fileFunction.GetIntValue("CustomerPreSet", "HowToConnectHdmi", 1 ) );
-            Setting.m_HowToConnectApple = System.Convert.ToInt32(fileFunction.GetIntValue("CustomerPreSet", "HowToConnectApple", 1 ) );
-            Setting.m_HowToConnectAndroid = System.Convert.ToInt32(fileFunction.GetIntValue("CustomerPreSet", "HowToConnectAndroid", 1 ) );
-            Setting.m_HowToConnectWindows = System.Convert.ToInt32(fileFunction.GetIntValue("CustomerPreSet", "HowToConnectWindows", 1 ) );
-            Setting.m_netPrioritySwitch = System.Convert.ToInt32(fileFunction.GetIntValue("CustomerPreSet", "NetPrioritySwitch", 1 ) ); //0:Ethenet , 1:WiFi , 2:Hot Spot
+            Setting.m_StandbyMode = fileFunction.GetIntValue("CustomerPreSet", "StandbyMode", 2 );
+            Setting.m_HowToConnectHdmi = fileFunction.GetIntValue("CustomerPreSet", "HowToConnectHdmi", 1 );
+            Setting.m_HowToConnectApple = fileFunction.GetIntValue("CustomerPreSet", "HowToConnectApple", 1 );
+            Setting.m_HowToConnectAndroid = fileFunction.GetIntValue("CustomerPreSet", "HowToConnectAndroid", 1 );
+            Setting.m_HowToConnectWindows = fileFunction.GetIntValue("CustomerPreSet", "HowToConnectWindows", 1 );
+            Setting.m_netPrioritySwitch = fileFunction.GetIntValue("CustomerPreSet", "NetPrioritySwitch", 1 ); //0:Ethenet , 1:WiFi , 2:Hot Spot
             Setting.m_bHardwareDecodeEnable = System.Convert.ToBoolean(fileFunction.GetIntValue("CustomerPreSet", "HardwareDecodeEnable", 0));
             Setting.m_bSoAPEnable = System.Convert.ToBoolean(fileFunction.GetIntValue("CustomerPreSet", "SoftAPEnable", 0));
             Setting.m_bAirViewEnable = System.Convert.ToBoolean(fileFunction.GetIntValue("CustomerPreSet", "AirViewEnable", 1));
@@ -441,7 +441,7 @@ namespace NSSModel
             //--------------------------------------------------------------------------
             //  NetworkPairing
             //--------------------------------------------------------------------------
-            Setting.m_NetworkPairingMode = System.Convert.ToInt32(fileFunction.GetIntValue("NetworkPairing", "PairingMode", 0));
+            Setting.m_NetworkPairingMode = fileFunction.GetIntValue("NetworkPairing", "PairingMode", 0);
 
             int wMajorVersion = Environment.OSVersion.Version.Major;
             int wMinorVersion = Environment.OSVersion.Version.Minor;

@@ -123,8 +123,7 @@ namespace NSSModel
             //
             // Register the GuiThreadExecutor.
             //
-            String GUITreadExecutor = "GUIThreadExecutor";
-            OperationManagerManaged.defaultOperationManager().RegisterExecutor(GUITreadExecutor, OnExecOperation);
+            OperationManagerManaged.defaultOperationManager().RegisterExecutor("GUIThreadExecutor", OnExecOperation);
             
 
             // Assigned last, after the handlers are registered, so a callback during construction
@@ -199,7 +198,7 @@ namespace NSSModel
             int theCmd = (int)theData["Status"];
             // Stays true for start and stop events, which carry no record; the two in-progress
             // cases clear it so the record fields below are read.
-            bool bCallBack = true; ;
+            bool bCallBack = true;
             switch (theCmd)
             {
                 case (int)BelongingsState.Scan_Start:
@@ -346,8 +345,6 @@ namespace NSSModel
         {
             if (Operation.DoesExecutorDef())
             {
-                String Name = Operation.GetOperationName();
-
                 return;
             }
 

@@ -140,7 +140,7 @@ namespace PMPlayerWPF
             // Clearing also drops the XAML None item. Index 0 is always the None added here, so
             // device i sits at index i + 1.
             cbAudioDevice.Items.Clear();
-            cbAudioDevice.Items.Add("None"); ;
+            cbAudioDevice.Items.Add("None");
             cbAudioDevice.SelectedIndex = 0;
 
             m_AudioDevices = DsDevice.GetDevicesOfCat(FilterCategory.AudioInputDevice);

@@ -34,7 +34,7 @@ namespace PMPlayerWPF
         /// <summary>
         /// Ends with a backslash so that a file name can be appended directly.
         /// </summary>
-        public static string SettingFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData).ToString() + @"\DraraTor Vision\SynRemote" + @"\";
+        public static string SettingFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\DraraTor Vision\SynRemote" + @"\";
 
         private Mutex m;
         public ObservableCollection<Item> Items { get; set; }

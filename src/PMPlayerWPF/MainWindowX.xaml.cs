@@ -234,7 +234,7 @@ namespace PMPlayerWPF
 
             var notificationManager = NotificationManagerManaged.defaultNotificationManager();
             int options = 0x00010001;
-            options = (int)(2 << 15) | options;
+            options = (2 << 15) | options;
 
             Dictionary<string, object> toValue = new Dictionary<string, object>();
             toValue["VALUE"] = options;
@@ -462,14 +462,13 @@ namespace PMPlayerWPF
 
         public void SetSliderValue(double value)
         {
-            double svalue = value;
-            Console.WriteLine("slider value= {0} ",svalue);   
+            Console.WriteLine("slider value= {0} ",value);   
         }
 
         private void btn_Click(object sender, System.Windows.RoutedEventArgs e)
         {
 
-            if (sender == (System.Windows.Controls.Button)this.CloseButton)
+            if (sender == this.CloseButton)
             {
                 PMSystem.OutputDebugMessage(
                     "UI - Mainwindow , btn_Click, CloseButton");

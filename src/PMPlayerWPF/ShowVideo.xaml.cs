@@ -677,7 +677,7 @@ namespace PMPlayerWPF
             }
             // BeginInvoke runs ShowVideoAction on this window's dispatcher thread, whichever
             // thread raised the checkpoint.
-            this.Dispatcher.BeginInvoke((System.Delegate)new System.Action(() =>
+            this.Dispatcher.BeginInvoke(new System.Action(() =>
             {
                 if (!closed && generation == Interlocked.Read(ref viewGeneration))
                 {

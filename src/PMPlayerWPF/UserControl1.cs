@@ -618,7 +618,6 @@ namespace PMPlayerWPF
                 return false;
             MainWindowX window = Window.GetWindow(this) as MainWindowX;
             if (window == null || window.IsClosing || Operation == null) return false;
-            String OperationName = Operation.GetOperationName();
             // Each binding ID keeps the last operation of each kind. It goes to the video window
             // only when the binding is current for the active display.
             if (Operation.GetOperationName() == "PMDT_OP_SendHIDEvent")
